@@ -4,15 +4,42 @@ using System.Text.Json.Serialization;
 namespace Shared;
 
 /// <summary>First message sent by every device after the plain TCP connect.</summary>
-/// <param name="Role">"host" or "controller"</param>
+/// <param name="Role">"host", "controller" or "register-device"</param>
 /// <param name="Name">Optional display name</param>
-public sealed record HelloMessage(string Role, string ClientVersion, string? Name = null, string? Machine = null, string? Computer = null)
+/// <param name="Id">The device ID the client claims</param>
+public sealed record HelloMessage(ClientRole Role, string ClientVersion, string? Name = null, string? Machine = null, string? Computer = null, string? Id = null)
 {
     /// <summary>
     /// Kind is not a constructor parameter, so it keeps this default unless set in an initializer.
     /// System.Text.Json writes it with the other public properties as the message's type tag.
     /// </summary>
     public string Kind { get; init; } = "hello";
+}
+
+/// <summary>What a hello connects as; the wire form is "host", "controller" or "register-device".</summary>
+[JsonConverter(typeof(JsonStringEnumConverter<ClientRole>))]
+public enum ClientRole
+{
+    [JsonStringEnumMemberName("host")] Host,
+    [JsonStringEnumMemberName("controller")] Controller,
+    [JsonStringEnumMemberName("register-device")] RegisterDevice,
+}
+
+public static class ClientRoleExtensions
+{
+    /// <summary>The relay.role.* text key for the role.</summary>
+    public static string ResourceKey(this ClientRole role) => role switch
+    {
+        ClientRole.Host => "relay.role.host",
+        ClientRole.Controller => "relay.role.viewer",
+        _ => "relay.role.register",
+    };
+}
+
+/// <summary>Relay → client: the hello was refused, with the reason.</summary>
+public sealed record HelloDeniedMessage(string Reason)
+{
+    public string Kind { get; init; } = "hello-denied";
 }
 
 public sealed record HelloOkMessage(string PeerId, string PeerName, string RelayName, string? GroupId = null, string? GroupName = null)

@@ -24,6 +24,8 @@ public enum FrameType : byte
     ScreenVideo = 19,
     Audio       = 20,
     PathSwitch  = 30,
+    /// <summary>RelayMonitor pipe: one JSON snapshot of the relay's state.</summary>
+    Snapshot    = 40,
 }
 
 /// <summary>JSON signaling and control message kinds. Extensible: add new `kind` strings freely.</summary>

@@ -37,6 +37,18 @@ public sealed class ZenmevelHandshake : IDisposable
             }
         }
     }
+    public unsafe byte[] Nonce
+    {
+        get
+        {
+            // The native call writes its fixed 32-byte nonce and returns that length.
+            Span<byte> output = stackalloc byte[32];
+            fixed (byte* outputPointer = &output.GetPinnableReference())
+            {
+                return output.Slice(0, ZenmevelException.Check(ZenmevelNative.zenmevel_handshake_nonce(this._handle, outputPointer))).ToArray();
+            }
+        }
+    }
     public unsafe byte[] Transcript
     {
         get

@@ -83,29 +83,29 @@ internal static unsafe partial class ZenmevelNative
     [LibraryImport(Lib)]
     internal static partial int zenmevel_handshake_finish(HandshakeHandle handshake, byte* selfCert, nuint selfCertLen, byte* peerCert, nuint peerCertLen, byte* peerKey, nuint peerKeyLen, byte* peerNonce, nuint peerNonceLen, byte* peerSignature, nuint peerSignatureLen, SessionKeysNative* output);
 
-    [LibraryImport(Lib)]
-    internal static partial int zenmevel_vault_protect([MarshalAs(UnmanagedType.U1)] bool machine, byte* description, byte* data, nuint len, ZenmevelBufferNative* output);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int zenmevel_vault_protect([MarshalAs(UnmanagedType.U1)] bool machine, string description, byte* data, nuint len, ZenmevelBufferNative* output);
 
-    [LibraryImport(Lib)]
-    internal static partial int zenmevel_cert_extension(byte* der, nuint len, byte* oid, ZenmevelBufferNative* output);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int zenmevel_cert_extension(byte* der, nuint len, string oid, ZenmevelBufferNative* output);
 
-    [LibraryImport(Lib)]
-    internal static partial int zenmevel_ca_create(byte* commonName, int validityYears, long nowUnix, byte* newKey, nuint newKeyLen, ZenmevelBufferNative* cert, ZenmevelBufferNative* key);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int zenmevel_ca_create(string commonName, int validityYears, long nowUnix, byte* newKey, nuint newKeyLen, ZenmevelBufferNative* cert, ZenmevelBufferNative* key);
 
-    [LibraryImport(Lib)]
-    internal static partial int zenmevel_ca_issue_peer(byte* caCert, nuint caCertLen, byte* caKey, nuint caKeyLen, byte* peerId, byte* displayName, int validityDays, [MarshalAs(UnmanagedType.U1)] bool isRelay, byte* serverAddress, long nowUnix, byte* newKey, nuint newKeyLen, ZenmevelBufferNative* cert, ZenmevelBufferNative* key);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int zenmevel_ca_issue_peer(byte* caCert, nuint caCertLen, byte* caKey, nuint caKeyLen, string peerId, string displayName, int validityDays, [MarshalAs(UnmanagedType.U1)] bool isRelay, string serverAddress, long nowUnix, byte* newKey, nuint newKeyLen, ZenmevelBufferNative* cert, ZenmevelBufferNative* key);
 
-    [LibraryImport(Lib)]
-    internal static partial int zenmevel_ca_issue_group(byte* caCert, nuint caCertLen, byte* caKey, nuint caKeyLen, byte* groupId, byte* groupName, long notAfterUnix, byte* serverAddress, long nowUnix, byte* newKey, nuint newKeyLen, ZenmevelBufferNative* cert, ZenmevelBufferNative* key);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int zenmevel_ca_issue_group(byte* caCert, nuint caCertLen, byte* caKey, nuint caKeyLen, string groupId, string groupName, long notAfterUnix, string serverAddress, long nowUnix, byte* newKey, nuint newKeyLen, ZenmevelBufferNative* cert, ZenmevelBufferNative* key);
 
-    [LibraryImport(Lib)]
-    internal static partial int zenmevel_ca_issue_device(byte* caCert, nuint caCertLen, byte* caKey, nuint caKeyLen, byte* deviceId, byte* deviceName, byte* groupId, byte* spki, nuint spkiLen, long notAfterUnix, byte* legacyThumbprint, long nowUnix, ZenmevelBufferNative* cert, ZenmevelBufferNative* key);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int zenmevel_ca_issue_device(byte* caCert, nuint caCertLen, byte* caKey, nuint caKeyLen, string deviceId, string deviceName, string groupId, byte* spki, nuint spkiLen, long notAfterUnix, string legacyThumbprint, long nowUnix, ZenmevelBufferNative* cert, ZenmevelBufferNative* key);
 
-    [LibraryImport(Lib)]
-    internal static partial int zenmevel_pkcs12_read(byte* data, nuint len, byte* password, ZenmevelBufferNative* output);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int zenmevel_pkcs12_read(byte* data, nuint len, string password, ZenmevelBufferNative* output);
 
-    [LibraryImport(Lib)]
-    internal static partial int zenmevel_pkcs12_write(byte* entriesJson, byte* password, ZenmevelBufferNative* output);
+    [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)]
+    internal static partial int zenmevel_pkcs12_write(string entriesJson, string password, ZenmevelBufferNative* output);
 
     [LibraryImport(Lib)]
     internal static partial int zenmevel_cert_validate(byte* cert, nuint certLen, byte* ca, nuint caLen, [MarshalAs(UnmanagedType.U1)] bool isRelay, long nowUnix);

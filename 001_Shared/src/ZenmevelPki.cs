@@ -32,7 +32,10 @@ public static class ZenmevelPki
         bool IsRelay,
         string Kind,
         string GroupId,
-        string LegacyThumbprint);
+        string LegacyThumbprint)
+    {
+        public string DisplayId => Format.PeerId(Id);
+    }
 
     /// <summary>Wynik issuera: certyfikat i klucz.</summary>
     public readonly record struct Issued(byte[] Cert, byte[] Key);

@@ -20,7 +20,7 @@ public partial class IssueGroupWindow : Window
         _maxDays = maxDays;
         PublicAddressBox.Text = publicAddress;
         GroupPasswordCombo.ItemsSource = GroupView.PasswordModes;
-        GroupPasswordCombo.SelectedItem = GroupView.OptionFor(PasswordMode.Enabled);
+        GroupPasswordCombo.SelectedItem = GroupView.OptionFor(PasswordMode.Own);
         // Focus is set on Loaded because the box cannot take focus before the window is shown.
         Loaded += (_, _) =>
         {
@@ -57,7 +57,7 @@ public partial class IssueGroupWindow : Window
         }
         // With nothing selected, the group falls back to password protection, the same as the
         // default.
-        var mode = (GroupPasswordCombo.SelectedItem as PasswordModeOption)?.Mode ?? PasswordMode.Enabled;
+        var mode = (GroupPasswordCombo.SelectedItem as PasswordModeOption)?.Mode ?? PasswordMode.Own;
         // Settings and Days are set only here, just before DialogResult closes the dialog, so read
         // them only after it returns true.
         Settings = new GroupSettings(name, mode, GroupListCheck.IsChecked == true, GroupUnattendedCheck.IsChecked == true);

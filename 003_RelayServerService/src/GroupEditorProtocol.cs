@@ -44,7 +44,7 @@ public enum SetPasswordStatus
 public interface IAccessStore
 {
     PeerContext? Resolve(X509Certificate2 cert, out string error);
-    RegistrationResult Register(PeerContext groupPeer, PublicKey key, string name, X509Certificate2 legacyCertificate);
+    RegistrationResult Register(PeerContext groupPeer, PublicKey key, string name, X509Certificate2? legacyCertificate);
     X509Certificate2 IssueDeviceCertificate(string groupId, string deviceId, PublicKey key);
     AccessPolicy PolicyFor(string groupId, string deviceId);
     /// <summary>Senha a aplicar na sessão de um peer ao logon. mode=None → sessão

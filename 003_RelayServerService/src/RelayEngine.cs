@@ -273,13 +273,15 @@ public sealed class RelayEngine
             peer.Name = context.Name;
             peer.GroupId = context.GroupId;
             peer.GroupName = context.GroupName;
-            peer.IsHost = context.Role == ClientRole.Host;
+            peer.IsHost = hello.Role == ClientRole.Host;
             peer.Machine = hello.Machine;
             peer.Computer = hello.Computer;
             peer.Thumbprint = Certificates.Fingerprint(cert);
 
             await WriteDirectAsync(ssl, new HelloOkMessage(context.Id, context.Name, MachineName, context.GroupId, context.GroupName), ct).ConfigureAwait(false);
-            WriteLog(L.T("relay.log.device", ("group", context.GroupName), ("role", L.T(context.Role.ResourceKey())), ("name", context.Name), ("id", Format.PeerId(context.Id)), ("computer", hello.Computer), ("machine", hello.Machine), ("remote", peer.Remote)));
+            _access.Touch(context.GroupId, context.Id);
+            if (peer.IsHost) await WriteDirectAsync(ssl, HostPolicyFor(peer), ct).ConfigureAwait(false);
+            WriteLog(L.T("relay.log.device", ("group", context.GroupName), ("role", L.T(hello.Role.ResourceKey())), ("name", context.Name), ("id", Format.PeerId(context.Id)), ("computer", hello.Computer), ("machine", hello.Machine), ("remote", peer.Remote)));
 
             // Ssl is set before the peer is published in _peers and _hosts, because SendAsync from
             // other threads dereferences it. HelloOk was written before publication, so no locked
@@ -373,7 +375,7 @@ public sealed class RelayEngine
         {
             // An issued certificate may only register its own key; otherwise the access store assigns the ID.
             string deviceId;
-            if (context.Kind == CertKind.Issued)
+            if (context.Kind == CertKind.Device)
             {
                 // A holder of an issued certificate may only submit the key of that same
                 // certificate. The device keeps its current ID.
@@ -409,7 +411,7 @@ public sealed class RelayEngine
             // Issue the device certificate for that identity.
             using var issued = _access.IssueDeviceCertificate(context.GroupId, deviceId, publicKey);
             return new RegisterDeviceResponseMessage(true, deviceId,
-                Convert.ToBase64String(issued.RawData));
+                Convert.ToBase64String(issued.RawData), null);
         }
         catch (InvalidOperationException ex)
         {
@@ -490,7 +492,7 @@ public sealed class RelayEngine
                 var (type, payload) = await Frame.ReadAsync(peer.Ssl!, ct).ConfigureAwait(false);
                 // This exception is not in the first filter, so the second catch logs it and the
                 // connection ends.
-                if (type != FrameType.Control)
+                if (type != FrameType.Json)
                     throw new InvalidDataException(L.T("relay.error.expectedControl"));
 
                 var kind = Frame.PeekKind(payload);
@@ -706,7 +708,7 @@ public sealed class RelayEngine
             return;
         }
         var status = _access.SetPassword(peer.GroupId, peer.Id, password);
-        if (status != SetPasswordStatus.Saved)
+        if (status != SetPasswordStatus.Ok)
         {
             var failureKey = status switch
             {
@@ -869,7 +871,7 @@ public sealed class RelayEngine
         {
             var payload = Json.Serialize(message);
             await peer.WriteLock.WaitAsync(ct).ConfigureAwait(false);
-            try { await Frame.WriteAsync(peer.Ssl!, FrameType.Control, payload, ct).ConfigureAwait(false); }
+            try { await Frame.WriteAsync(peer.Ssl!, FrameType.Json, payload, ct).ConfigureAwait(false); }
             finally { peer.WriteLock.Release(); }
         }
         catch (Exception ex) when (ex is IOException or OperationCanceledException or ObjectDisposedException or

@@ -33,6 +33,14 @@ typedef struct
     size_t len;
 } zenmevel_buffer;
 
+typedef struct x509_st X509;
+
+/* Parses a DER certificate; NULL when it isn't one. */
+X509 *zv_cert_from_der(const uint8_t *der, size_t len);
+
+/* Lower-case hex SHA-256 of the certificate's DER SubjectPublicKeyInfo: 64 characters and a NUL. */
+int zv_key_fingerprint(X509 *cert, char out[65]);
+
 /* Copies len bytes into a new library-owned buffer; returns 0 or -ZV_PANIC. */
 int zv_buffer_set(zenmevel_buffer *out, const void *data, size_t len);
 

@@ -45,7 +45,7 @@ internal sealed class RelayWorker : BackgroundService
         Log(L.T("relay.svc.log.dataDir", ("dir", _dataDirectory)));
         Log(L.T("relay.svc.log.port", ("port", port)));
 
-        var authority = new RelayCertificateAuthority(_dataDirectory, autoApprove: true);
+        var authority = new RelayCertificateAuthority(_dataDirectory, machineProtection: true);
         Log("CA: " + authority.Ca.Subject + " / " + authority.CaFingerprint);
         Log(L.T("relay.svc.log.serverCert", ("fingerprint", authority.RelayFingerprint)));
         Log(L.T("relay.svc.log.issued", ("count", authority.Issued.Count)));

@@ -21,7 +21,7 @@ internal static class ServiceCli
         var result = options.Mode switch
         {
             StartupMode.InstallService => ServiceManager.Install(options.ResolvedPort, options.ResolvedDataDirectory, !options.NoFirewall, !options.NoMigrate),
-            StartupMode.UninstallService => ServiceManager.Uninstall(removeData: true),
+            StartupMode.UninstallService => ServiceManager.Uninstall(removeFirewall: true),
             StartupMode.StartService => ServiceManager.StartService(),
             StartupMode.StopService => ServiceManager.StopService(),
             _ => new ServiceActionResult(false, L.T("svc.unknownMode")),

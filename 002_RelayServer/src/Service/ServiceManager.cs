@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Security.Principal;
 using System.ServiceProcess;
 
@@ -125,7 +126,7 @@ internal static class ServiceManager
             var create = Run(
                 "sc.exe",
                 "create", Name,
-                "binPath=", $"\"{exe}\"",
+                "binPath=", $"\"{exe}\" --service --data-dir \"{dataDirectory}\"",
                 "start=", "auto",
                 "DisplayName=", DisplayName,
                 "obj=", "LocalSystem");

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace RelayServer.Service;
 
 /// Как запущен relay: само-приложение (GUI) или операция управления службой.
