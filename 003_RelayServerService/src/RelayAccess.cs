@@ -79,19 +79,19 @@ public sealed class RelayAccess : IAccessStore
             return null;
         }
         var id = Certificates.Describe(cert);
-        switch (id.Kind)
+        switch (Enum.TryParse<CertKind>(id.Kind, true, out var kind) ? kind : (CertKind?)null)
         {
-            case "legacy":
+            case CertKind.Legacy:
                 var issued = _ca.Issued.FirstOrDefault(c => Same(c.Thumbprint, id.Thumbprint));
                 if (issued is null) return null;
                 if (issued.Revoked) { error = L.T("reason.accessRevoked"); return null; }
                 return new PeerContext(issued.Id, issued.Name, LegacyGroupId, LegacyGroupName, CertKind.Legacy, cert);
-            case "group":
+            case CertKind.Group:
                 var group = _groups.Find(id.GroupId);
                 if (group is null || !group.Thumbprints.Any(t => Same(t, id.Thumbprint))) return null;
                 if (!_groups.IsUsable(group.Id)) { error = L.T("reason.accessRevoked"); return null; }
                 return new PeerContext(group.Id, group.Name, group.Id, group.Name, CertKind.Group, cert);
-            case "device":
+            case CertKind.Device:
                 var device = _devices.FindDevice(id.Id);
                 var member = device?.Memberships.FirstOrDefault(m => Same(m.GroupId, id.GroupId));
                 if (device is null || member is null || !Same(device.KeyFingerprint, Certificates.KeyFingerprint(cert))) return null;
