@@ -16,12 +16,6 @@ public class StoreTests
         public readonly DeviceRegistry Devices;
         public readonly RelayAccess Access;
 
-        static Stores()
-        {
-            if (Environment.GetEnvironmentVariable("ZENMEVEL_VAULT_DIR") is null)
-                Environment.SetEnvironmentVariable("ZENMEVEL_VAULT_DIR", Directory.CreateTempSubdirectory("vault-").FullName);
-        }
-
         public Stores()
         {
             Ca = new RelayCertificateAuthority(Dir);

@@ -260,8 +260,9 @@ public sealed class RelayEngine
                 return;
             }
 
-            // The ID claimed in the hello must equal the identity the certificate resolves to.
-            if (hello.Id != context.Id)
+            // The ID claimed in the hello must equal the identity the certificate resolves to; a group
+            // certificate serves only to register devices.
+            if (hello.Id != context.Id || context.Kind == CertKind.Group)
             {
                 WriteLog(L.T("relay.log.sessionKeyRejected", ("group", context.GroupName), ("hello", Format.PeerId(hello.Id)), ("certificate", Format.PeerId(context.Id)), ("remote", peer.Remote)));
                 try { await WriteDirectAsync(ssl, new HelloDeniedMessage(L.T("reason.sessionKeyMismatch")), ct).ConfigureAwait(false); } catch { }
