@@ -145,6 +145,7 @@ public sealed class RelayTests : IDisposable
         Assert.Equal((group.Id, "own", _access.PasswordFor(group.Id, id).Password), (policy!.GroupId, policy.PasswordMode, policy.Password));
         var wrongId = ((int.Parse(id) + 1) % 100_000_000).ToString("D8");
         Assert.Equal("hello-denied", Frame.PeekKind((await Hello(cert, ClientRole.Controller, wrongId)).Reply));
+        Assert.Equal("hello-denied", Frame.PeekKind((await Hello(groupCert, ClientRole.Host, group.Id)).Reply));
     }
 
     [Fact]
