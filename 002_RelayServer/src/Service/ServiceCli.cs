@@ -75,7 +75,12 @@ internal static class ServiceCli
             // without event-log output instead of aborting start.
             if (!EventLog.SourceExists("ZENMEVEL-Relay"))
                 EventLog.CreateEventSource("ZENMEVEL-Relay", "Application");
-            logging.AddEventLog(new EventLogSettings { SourceName = "ZENMEVEL-Relay", LogName = "Application" });
+            // The host has already added the event-log provider, so only its settings are set here.
+            logging.Services.Configure<EventLogSettings>(settings =>
+            {
+                settings.SourceName = "ZENMEVEL-Relay";
+                settings.LogName = "Application";
+            });
         }
         catch
         {

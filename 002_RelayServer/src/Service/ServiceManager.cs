@@ -126,7 +126,8 @@ internal static class ServiceManager
             var create = Run(
                 "sc.exe",
                 "create", Name,
-                "binPath=", $"\"{exe}\" --service --data-dir \"{dataDirectory}\"",
+                // A trailing backslash is doubled: Windows would read \" as a literal quote.
+                "binPath=", $"\"{exe}\" --service --data-dir \"{(dataDirectory.EndsWith('\\') ? dataDirectory + "\\" : dataDirectory)}\"",
                 "start=", "auto",
                 "DisplayName=", DisplayName,
                 "obj=", "LocalSystem");
@@ -337,13 +338,12 @@ internal static class ServiceManager
         try
         {
             Directory.CreateDirectory(targetDirectory);
-            Directory.CreateDirectory(Path.Combine(targetDirectory, "issued"));
 
             // Секреты перешифровываем на системном ключе: машинная защита не
             // зависит от пользователя и работает из фоновой службы.
             var migrated = 0;
-            // The count covers secrets and issued .bin files. For example, ca.bin, relay.bin and 3
-            // issued files give 5. issued.json is not counted.
+            // The count covers secrets and the issued and group .bin files. For example, ca.bin,
+            // relay.bin and 3 issued files give 5. The .json files are not counted.
             foreach (var secret in new[] { "ca.bin", "relay.bin" })
             {
                 var sourceSecret = Path.Combine(source, secret);
@@ -357,23 +357,32 @@ internal static class ServiceManager
                 migrated++;
             }
 
-            var sourceDb = Path.Combine(source, "issued.json");
-            if (File.Exists(sourceDb))
+            foreach (var db in new[] { "issued.json", "groups.json", "devices.json" })
             {
-                // issued.json is copied as is, without re-protection, and replaces any existing
-                // copy.
-                File.Copy(sourceDb, Path.Combine(targetDirectory, "issued.json"), overwrite: true);
+                var sourceDb = Path.Combine(source, db);
+                if (File.Exists(sourceDb))
+                {
+                    // The .json files are copied as is, without re-protection, and replace any
+                    // existing copy.
+                    File.Copy(sourceDb, Path.Combine(targetDirectory, db), overwrite: true);
+                }
             }
 
-            var sourceIssued = Path.Combine(source, "issued");
-            if (Directory.Exists(sourceIssued))
+            foreach (var folder in new[] { "issued", "groups" })
             {
+                Directory.CreateDirectory(Path.Combine(targetDirectory, folder));
+                var sourceFolder = Path.Combine(source, folder);
+                if (!Directory.Exists(sourceFolder))
+                {
+                    continue;
+                }
+
                 // Only top-level *.bin files are moved; subfolders are not scanned.
-                foreach (var file in Directory.GetFiles(sourceIssued, "*.bin"))
+                foreach (var file in Directory.GetFiles(sourceFolder, "*.bin"))
                 {
                     var plain = Shared.Dpapi.UnprotectAny(File.ReadAllBytes(file));
                     File.WriteAllBytes(
-                        Path.Combine(targetDirectory, "issued", Path.GetFileName(file)),
+                        Path.Combine(targetDirectory, folder, Path.GetFileName(file)),
                         Shared.Dpapi.ProtectMachine(plain, "ZENMEVEL machine"));
                     migrated++;
                 }
