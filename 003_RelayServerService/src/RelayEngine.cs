@@ -74,7 +74,7 @@ public sealed class RelayEngine
     private readonly ConcurrentDictionary<Guid, Peer> _peers = new();
     /// <summary>Controlled devices by group and ID.</summary>
     private readonly ConcurrentDictionary<string, Peer> _hosts = new(StringComparer.OrdinalIgnoreCase);
-    /// <summary>Controlled device ID -> session reservation (one control at a time).</summary>
+    /// <summary>Controlled device (group and ID) -> session reservation (one control at a time).</summary>
     private readonly ConcurrentDictionary<string, Session> _busy = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>Active/pending session ID -> session.</summary>
     private readonly ConcurrentDictionary<string, Session> _sessions = new(StringComparer.OrdinalIgnoreCase);
@@ -601,7 +601,7 @@ public sealed class RelayEngine
             await FailConnectAsync(viewer, sourceKey, notConnected).ConfigureAwait(false);
             return;
         }
-        if (host.Session != null || _busy.ContainsKey(host.Id))
+        if (host.Session != null || _busy.ContainsKey(host.HostKey))
         {
             await SendAsync(viewer, FailedMessage.Of(Busy), default).ConfigureAwait(false);
             return;
@@ -625,7 +625,7 @@ public sealed class RelayEngine
         }
 
         var session = new Session(host, viewer, request.AllowInput);
-        if (host.Closed || !_busy.TryAdd(host.Id, session))
+        if (host.Closed || !_busy.TryAdd(host.HostKey, session))
         {
             await SendAsync(viewer, FailedMessage.Of(host.Closed ? notConnected : Busy), default).ConfigureAwait(false);
             return;
@@ -684,7 +684,7 @@ public sealed class RelayEngine
             var policy = _access.PolicyFor(host.GroupId, host.Id);
             if (!policy.VisibleInList) continue;
             // A host counts as busy when it is in a session or only reserved.
-            items.Add(new PeerListItem(host.Id, host.Name, policy.RequiresPassword, host.Session != null || _busy.ContainsKey(host.Id)));
+            items.Add(new PeerListItem(host.Id, host.Name, policy.RequiresPassword, host.Session != null || _busy.ContainsKey(host.HostKey)));
         }
         items.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.CurrentCultureIgnoreCase));
         await SendAsync(requester, new PeerListResponseMessage(items, false), default).ConfigureAwait(false);
@@ -840,7 +840,7 @@ public sealed class RelayEngine
         _sessions.TryRemove(session.Id, out _);
         // Removes the reservation only while it still maps to this session. A newer reservation
         // for the same host by another session stays in place.
-        _busy.TryRemove(new KeyValuePair<string, Session>(session.Host.Id, session));
+        _busy.TryRemove(new KeyValuePair<string, Session>(session.Host.HostKey, session));
         // Peer references are cleared before closing, so the sweep and the busy checks stop seeing
         // the session.
         session.Host.Session = null;
