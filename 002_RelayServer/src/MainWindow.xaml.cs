@@ -71,6 +71,7 @@ public partial class MainWindow : Window
     private string _sessionSignature = string.Empty;
     private string _issuedSignature = string.Empty;
     private bool _serviceInstalled;
+    private bool _relayStopped;
     private DateTime _lastServiceCheck = DateTime.MinValue;
 
     private readonly RelayMonitorClient _monitor;
@@ -779,7 +780,11 @@ public partial class MainWindow : Window
                 settings["publicAddress"] = _publicAddress;
             });
         }
-        catch { }
+        catch (Exception ex)
+        {
+            AppendLog($"{DateTime.Now:HH:mm:ss}  " + L.T("relay.ui.saveFailed") + " " + ex.Message);
+            ShowNotice(L.T("relay.ui.saveFailed") + " " + ex.Message, NoticeKind.Error);
+        }
     }
 
     private enum NoticeKind { Info, Success, Error }
@@ -1196,13 +1201,18 @@ public partial class MainWindow : Window
 
     protected override async void OnClosing(CancelEventArgs e)
     {
+        base.OnClosing(e);
+        // The close is held until the relay has stopped; then the window is closed again.
+        if (e.Cancel || _relayStopped) return;
+        e.Cancel = true;
         _timer.Stop();
         _noticeTimer.Stop();
         _monitor.Dispose();
         // Detached before stopping so stop messages are not posted to a closing window.
         _engine.Log -= OnEngineLog;
         try { await _engine.StopAsync(); } catch { }
-        base.OnClosing(e);
+        _relayStopped = true;
+        Dispatcher.BeginInvoke(() => Close());
     }
 
     /// <param name="Code">写进设置用的代码；空串表示默认（沿用系统语言）。</param>
