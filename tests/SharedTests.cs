@@ -84,7 +84,7 @@ public class SharedTests
     public void EveryKeyInTheCodeHasEnglishAndPolishText()
     {
         var root = Path.GetDirectoryName(Path.GetDirectoryName(SourceFile()))!;
-        var keys = new[] { "001_Shared", "002_RelayServer", "003_RelayServerService" }
+        var keys = new[] { "Shared", "RelayServer", "RelayServer.Service" }
             .SelectMany(dir => Directory.EnumerateFiles(Path.Combine(root, dir), "*.cs", SearchOption.AllDirectories))
             .Where(file => !file.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"))
             .SelectMany(file => Regex.Matches(File.ReadAllText(file),
