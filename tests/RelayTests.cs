@@ -132,7 +132,7 @@ public sealed class RelayTests : IDisposable
     }
 
     [Fact]
-    public async Task R1_AcceptsOnlyResolvedCertificatesAndHellosThatMatchThem()
+    public async Task AcceptsOnlyResolvedCertificatesAndHellosThatMatchThem()
     {
         using var other = Certificates.CreateCa("Other CA", 1);
         using var foreign = Certificates.IssuePeerCertificate(other, "12345678", "X", 10, "client");
@@ -149,7 +149,7 @@ public sealed class RelayTests : IDisposable
     }
 
     [Fact]
-    public async Task R2_RegistersDevicesThroughTheGroupCertificate()
+    public async Task RegistersDevicesThroughTheGroupCertificate()
     {
         var (group, groupCert) = Group(PasswordMode.None);
         var (id, cert) = await Device(groupCert);
@@ -168,7 +168,7 @@ public sealed class RelayTests : IDisposable
     }
 
     [Fact]
-    public async Task R3_ConnectsAViewerRelaysAndCountsBytesThenRotatesAnAutoPassword()
+    public async Task ConnectsAViewerRelaysAndCountsBytesThenRotatesAnAutoPassword()
     {
         var (group, groupCert) = Group(PasswordMode.Auto);
         var (hostId, hostCert) = await Device(groupCert);
@@ -200,7 +200,7 @@ public sealed class RelayTests : IDisposable
     }
 
     [Fact]
-    public async Task R4_RefusesConnectionsAndLocksOutAfterRepeatedFailures()
+    public async Task RefusesConnectionsAndLocksOutAfterRepeatedFailures()
     {
         var (_, groupCert) = Group(PasswordMode.Own);
         var (hostId, hostCert) = await Device(groupCert);
@@ -236,7 +236,7 @@ public sealed class RelayTests : IDisposable
     }
 
     [Fact]
-    public async Task R5_ListsTheVisibleHostsOfTheRequestersGroupOnly()
+    public async Task ListsTheVisibleHostsOfTheRequestersGroupOnly()
     {
         var (group, groupCert) = Group(PasswordMode.None);
         var (_, otherCert) = Group(PasswordMode.None);
@@ -256,7 +256,7 @@ public sealed class RelayTests : IDisposable
     }
 
     [Fact]
-    public async Task R6_ReadsAndSetsTheDevicePasswordByTheGroupsMode()
+    public async Task ReadsAndSetsTheDevicePasswordByTheGroupsMode()
     {
         var (group, ownCert) = Group(PasswordMode.Own);
         var (_, noneCert) = Group(PasswordMode.None);
@@ -279,7 +279,7 @@ public sealed class RelayTests : IDisposable
     }
 
     [Fact]
-    public async Task R7_AnswersAPing()
+    public async Task AnswersAPing()
     {
         var (_, groupCert) = Group(PasswordMode.None);
         var (id, cert) = await Device(groupCert);
@@ -288,7 +288,7 @@ public sealed class RelayTests : IDisposable
     }
 
     [Fact]
-    public async Task R8_StunOnTheRelayPortGivesTheObservedAddress()
+    public async Task StunOnTheRelayPortGivesTheObservedAddress()
     {
         using var udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
         udp.Bind(new IPEndPoint(IPAddress.Loopback, 0));
@@ -297,7 +297,7 @@ public sealed class RelayTests : IDisposable
     }
 
     [Fact]
-    public async Task R9_SweepDisconnectsABlockedDevice()
+    public async Task SweepDisconnectsABlockedDevice()
     {
         var (group, groupCert) = Group(PasswordMode.None);
         var (id, cert) = await Device(groupCert);

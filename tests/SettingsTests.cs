@@ -5,7 +5,7 @@ namespace RelayServer.Tests;
 
 public class SettingsTests
 {
-    /// <summary>G10: the language is kept once in relay-settings.json and read back normalised; a bad port falls back.</summary>
+    /// <summary>The language is kept once in relay-settings.json and read back normalised; a bad port falls back.</summary>
     [Fact]
     public void LanguageIsSavedOnceAndBadPortFallsBack()
     {
