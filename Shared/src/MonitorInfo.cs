@@ -6,13 +6,13 @@ namespace Shared;
 /// Windows virtual-desktop space — primary monitor is conventionally at
 /// (0,0).
 public sealed record MonitorInfo(
-    int Index,          // stable identity for MonitorSelectMessage
+    int Index,          // stable identity for SelectMonitorMessage
     string Name,        // e.g. "\\.\DISPLAY1"
     int X, int Y,       // virtual-desktop origin of this monitor
     int Width, int Height, // pixel dimensions of this monitor
     bool Primary,        // matches Windows's notion of the primary monitor
     IReadOnlyList<DisplayMode>? Modes = null, // supported display modes
-    bool ResolutionChanged = false // display settings changed on receipt of MonitorSelect
+    bool ResolutionChanged = false // display settings changed on receipt of SelectMonitorMessage
 )
 {
     /// <summary>

@@ -23,7 +23,7 @@ public static class Tls
             ClientCertificateRequired = true,
             EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
             CertificateRevocationCheckMode = X509RevocationMode.NoCheck,
-            RemoteCertificateValidationCallback = (_, remote, _, processErrors) =>
+            RemoteCertificateValidationCallback = (_, remote, _, sslPolicyErrors) =>
             {
                 // The callback's return decides the handshake, so a missing client certificate is
                 // refused here.
@@ -35,7 +35,7 @@ public static class Tls
                 // Reloads the raw certificate bytes so that Validate and extraCheck receive an
                 // X509Certificate2 built from what the peer sent.
                 var cert = X509CertificateLoader.LoadCertificate(remote.GetRawCertData());
-                // Acceptance depends on Validate against ca with role "client"; processErrors does
+                // Acceptance depends on Validate against ca with role "client"; sslPolicyErrors does
                 // not affect the result.
                 if (!Certificates.Validate(cert, ca, "client", out var error))
                 {

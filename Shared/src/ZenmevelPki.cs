@@ -21,7 +21,7 @@ public static class ZenmevelPki
     /// Web defaults use camelCase property names and case-insensitive matching. This applies to
     /// both the Identity JSON and the PKCS#12 JSON.
     /// </summary>
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
     /// <summary>Odczytane dane certyfikatu.</summary>
     public sealed record Identity(
@@ -61,7 +61,7 @@ public static class ZenmevelPki
         }
 
         // A JSON "null" body is treated as a bad certificate rather than returned as null.
-        return JsonSerializer.Deserialize<Identity>(ZenmevelNative.TakeBuffer(json), Json)
+        return JsonSerializer.Deserialize<Identity>(ZenmevelNative.TakeBuffer(json), JsonOptions)
             ?? throw new ZenmevelException(ZenmevelStatus.BadCertificate);
     }
 
@@ -290,7 +290,7 @@ public static class ZenmevelPki
 
         byte[] json = ZenmevelNative.TakeBuffer(raw);
         // A JSON "null" from the native side yields an empty list.
-        var items = JsonSerializer.Deserialize<List<Pkcs12Json>>(json, Json) ?? [];
+        var items = JsonSerializer.Deserialize<List<Pkcs12Json>>(json, JsonOptions) ?? [];
         // The raw JSON carries private keys in Base64, so it is cleared as soon as it is parsed.
         CryptographicOperations.ZeroMemory(json);
         // ToList makes the result eager, so the Base64 decoding happens here and not on first
@@ -308,7 +308,7 @@ public static class ZenmevelPki
             entries.Select(e => new Pkcs12Json(
                 Convert.ToBase64String(e.Cert),
                 e.Key is null ? null : Convert.ToBase64String(e.Key))),
-            Json);
+            JsonOptions);
 
         ZenmevelNative.ZenmevelBufferNative raw = default;
         unsafe
