@@ -14,7 +14,7 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using RelayServer.Service;
 using Shared;
-using ServiceProcessStatus = System.ServiceProcess.ServiceControllerStatus;
+using ServiceControllerStatus = System.ServiceProcess.ServiceControllerStatus;
 
 namespace RelayServer;
 
@@ -294,7 +294,7 @@ public partial class MainWindow : Window
 
         // SaveSettings writes the port and the address together, so the port box is read only to
         // keep the port key. A non-numeric box writes 7443.
-        SaveSettings(int.TryParse(PortBox.Text.Trim(), out var port) ? port : 7443);
+        SaveSettings(int.TryParse(PortBox.Text.Trim(), out var port) ? port : RelaySettingsFile.DefaultPort);
         AppendLog($"{DateTime.Now:HH:mm:ss}  " + L.T("relay.group.log.issued",
             ("name", group.Name), ("id", group.Id), ("date", group.ExpiresText)));
         // Selected before the save dialog so the new group is shown even if the export is
@@ -823,7 +823,7 @@ public partial class MainWindow : Window
     {
         if (ServiceManager.IsInstalled())
         {
-            var runningAsService = ServiceManager.TryGetStatus() == ServiceProcessStatus.Running;
+            var runningAsService = ServiceManager.TryGetStatus() == ServiceControllerStatus.Running;
             StatusDot.Fill = (Brush)FindResource(runningAsService ? "Good" : "Warn");
             StatusText.Text = L.T(runningAsService ? "relay.ui.stateService" : "relay.ui.stateServiceStopped");
             ToggleServerButton.Content = L.T("relay.ui.start");
@@ -859,16 +859,16 @@ public partial class MainWindow : Window
         }
         else
         {
-            ServiceDot.Fill = (Brush)FindResource(status == ServiceProcessStatus.Running ? "Good" : "Warn");
+            ServiceDot.Fill = (Brush)FindResource(status == ServiceControllerStatus.Running ? "Good" : "Warn");
             ServiceStatusText.Text = status switch
             {
-                ServiceProcessStatus.Running => L.T("relay.ui.svcRunning", ("port", ServiceManager.ReadServicePort())),
-                ServiceProcessStatus.Stopped => L.T("relay.ui.svcStopped"),
-                ServiceProcessStatus.StartPending => L.T("relay.ui.svcStarting"),
-                ServiceProcessStatus.StopPending => L.T("relay.ui.svcStopping"),
+                ServiceControllerStatus.Running => L.T("relay.ui.svcRunning", ("port", ServiceManager.ReadServicePort())),
+                ServiceControllerStatus.Stopped => L.T("relay.ui.svcStopped"),
+                ServiceControllerStatus.StartPending => L.T("relay.ui.svcStarting"),
+                ServiceControllerStatus.StopPending => L.T("relay.ui.svcStopping"),
                 var other => other is not null ? L.T("relay.ui.svcOther", ("status", other)) : L.T("relay.ui.svcInstalled")
             };
-            ServiceToggleButton.Content = status == ServiceProcessStatus.Running
+            ServiceToggleButton.Content = status == ServiceControllerStatus.Running
                 ? L.T("relay.ui.stopService")
                 : L.T("relay.ui.startService");
         }
@@ -947,7 +947,7 @@ public partial class MainWindow : Window
     private async void ToggleService_Click(object sender, RoutedEventArgs e)
     {
         // The direction is fixed at click time: any status other than Running means start.
-        var running = ServiceManager.TryGetStatus() == ServiceProcessStatus.Running;
+        var running = ServiceManager.TryGetStatus() == ServiceControllerStatus.Running;
         ServiceToggleButton.IsEnabled = false;
         try
         {
@@ -1013,22 +1013,22 @@ public partial class MainWindow : Window
         var remote = FreshRemoteSnapshot();
         IReadOnlyList<RelayPeerRow> peers;
         IReadOnlyList<RelaySessionRow> sessions;
-        long total, down;
+        long hostToViewer, viewerToHost;
         if (remote is not null)
         {
             ApplyRemoteLogs(remote);
             peers = remote.Peers;
             sessions = remote.Sessions;
-            total = remote.TotalHostToViewer;
-            down = remote.TotalViewerToHost;
+            hostToViewer = remote.TotalHostToViewer;
+            viewerToHost = remote.TotalViewerToHost;
         }
         else
         {
             (peers, sessions) = _engine.Snapshot();
             // The engine updates these 64-bit totals off the UI thread. Interlocked.Read reads
             // each one whole.
-            total = Interlocked.Read(in _engine.TotalHostToViewer);
-            down = Interlocked.Read(in _engine.TotalViewerToHost);
+            hostToViewer = Interlocked.Read(in _engine.TotalHostToViewer);
+            viewerToHost = Interlocked.Read(in _engine.TotalViewerToHost);
         }
 
         var peerSignature = string.Join(";", peers.Select(p => $"{p.Id}|{p.Name}|{p.Busy}|{p.Remote}|{p.GroupId}|{p.Group}"));
@@ -1075,14 +1075,14 @@ public partial class MainWindow : Window
 
         // Clamped at zero because the totals can drop when the source flips between the remote
         // snapshot and the local engine, or when a new listener starts its counters over.
-        var hostToViewerRate = Math.Max(0, (total - _lastHostToViewer) / seconds);
-        var viewerToHostRate = Math.Max(0, (down - _lastViewerToHost) / seconds);
-        _lastHostToViewer = total;
-        _lastViewerToHost = down;
+        var hostToViewerRate = Math.Max(0, (hostToViewer - _lastHostToViewer) / seconds);
+        var viewerToHostRate = Math.Max(0, (viewerToHost - _lastViewerToHost) / seconds);
+        _lastHostToViewer = hostToViewer;
+        _lastViewerToHost = viewerToHost;
         _lastSampleAt = now;
 
-        DownText.Text = Format.Bytes(total);
-        UpText.Text = Format.Bytes(down);
+        DownText.Text = Format.Bytes(hostToViewer);
+        UpText.Text = Format.Bytes(viewerToHost);
         DownRateText.Text = Format.Rate((long)hostToViewerRate);
         UpRateText.Text = Format.Rate((long)viewerToHostRate);
         PushChartSample(hostToViewerRate, viewerToHostRate);

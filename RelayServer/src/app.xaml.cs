@@ -66,12 +66,12 @@ public partial class App : System.Windows.Application
             return (custom, File.Exists(caFile) && Dpapi.IsMachineProtected(File.ReadAllBytes(caFile)));
         }
 
-        var service = ServiceManager.DefaultDataDirectory;
-        var serviceCa = Path.Combine(service, "ca.bin");
+        var serviceDir = ServiceManager.DefaultDataDirectory;
+        var serviceCa = Path.Combine(serviceDir, "ca.bin");
         if (File.Exists(serviceCa))
-            return (service, Dpapi.IsMachineProtected(File.ReadAllBytes(serviceCa)));
+            return (serviceDir, Dpapi.IsMachineProtected(File.ReadAllBytes(serviceCa)));
         if (ServiceManager.IsInstalled())
-            return (service, true);
+            return (serviceDir, true);
         return (null, false);
     }
 

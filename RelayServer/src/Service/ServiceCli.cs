@@ -43,7 +43,7 @@ internal static class ServiceCli
             Args = Array.Empty<string>(),
         });
 
-        builder.Services.AddWindowsService(service => service.ServiceName = "ZENMEVEL-Relay");
+        builder.Services.AddWindowsService(service => service.ServiceName = ServiceManager.Name);
         if (windowsService)
         {
             TryAddEventLog(builder.Logging);
@@ -73,12 +73,12 @@ internal static class ServiceCli
         {
             // Creating an event source needs administrative rights. If that fails, the host runs
             // without event-log output instead of aborting start.
-            if (!EventLog.SourceExists("ZENMEVEL-Relay"))
-                EventLog.CreateEventSource("ZENMEVEL-Relay", "Application");
+            if (!EventLog.SourceExists(ServiceManager.EventSource))
+                EventLog.CreateEventSource(ServiceManager.EventSource, "Application");
             // The host has already added the event-log provider, so only its settings are set here.
             logging.Services.Configure<EventLogSettings>(settings =>
             {
-                settings.SourceName = "ZENMEVEL-Relay";
+                settings.SourceName = ServiceManager.EventSource;
                 settings.LogName = "Application";
             });
         }
