@@ -78,22 +78,22 @@ public sealed class RelayAccess : IAccessStore
             error = problem ?? error;
             return null;
         }
-        var id = Certificates.Describe(cert);
-        switch (Enum.TryParse<CertKind>(id.Kind, true, out var kind) ? kind : (CertKind?)null)
+        var identity = Certificates.Describe(cert);
+        switch (Enum.TryParse<CertKind>(identity.Kind, true, out var kind) ? kind : (CertKind?)null)
         {
             case CertKind.Legacy:
-                var issued = _ca.Issued.FirstOrDefault(c => Same(c.Thumbprint, id.Thumbprint));
+                var issued = _ca.Issued.FirstOrDefault(c => Same(c.Thumbprint, identity.Thumbprint));
                 if (issued is null) return null;
                 if (issued.Revoked) { error = L.T("reason.accessRevoked"); return null; }
                 return new PeerContext(issued.Id, issued.Name, LegacyGroupId, LegacyGroupName, CertKind.Legacy, cert);
             case CertKind.Group:
-                var group = _groups.Find(id.GroupId);
-                if (group is null || !group.Thumbprints.Any(t => Same(t, id.Thumbprint))) return null;
+                var group = _groups.Find(identity.GroupId);
+                if (group is null || !group.Thumbprints.Any(t => Same(t, identity.Thumbprint))) return null;
                 if (!_groups.IsUsable(group.Id)) { error = L.T("reason.accessRevoked"); return null; }
                 return new PeerContext(group.Id, group.Name, group.Id, group.Name, CertKind.Group, cert);
             case CertKind.Device:
-                var device = _devices.FindDevice(id.Id);
-                var member = device?.Memberships.FirstOrDefault(m => Same(m.GroupId, id.GroupId));
+                var device = _devices.FindDevice(identity.Id);
+                var member = device?.Memberships.FirstOrDefault(m => Same(m.GroupId, identity.GroupId));
                 if (device is null || member is null || !Same(device.KeyFingerprint, Certificates.KeyFingerprint(cert))) return null;
                 if (member.Blocked) { error = L.T("reason.blocked"); return null; }
                 var home = _groups.Find(member.GroupId);

@@ -92,7 +92,7 @@ public sealed class RelayCertificateAuthority
 
         LoadOrCreateCa();
         LoadOrCreateRelayCertificate();
-        _index = new JsonFileStore<List<IssuedCert>>(Path.Combine(DataDirectory, IndexFileName));
+        _index = new JsonFileStore<List<IssuedCert>>(IndexPath);
     }
 
     private string CaPath => Path.Combine(DataDirectory, CaFileName);
@@ -226,10 +226,10 @@ public sealed class RelayCertificateAuthority
     {
         // The hash, salt and iterations are kept for checking a password. A protected copy is also
         // kept so PasswordFor can return the secret itself.
-        var (hash, salt, it) = DevicePassword.Create(password);
+        var (hash, salt, iterations) = DevicePassword.Create(password);
         cert.PasswordHash = hash;
         cert.PasswordSalt = salt;
-        cert.PasswordIterations = it;
+        cert.PasswordIterations = iterations;
         cert.ProtectedPassword = ProtectPassword(password);
     }
 

@@ -164,7 +164,7 @@ public sealed class RelayEngine
                 Format.PeerId(s.Host.Id), s.Host.Name, Format.PeerId(s.Viewer.Id), s.Viewer.Name,
                 s.Started,
                 Interlocked.Read(ref s.HostToViewer), Interlocked.Read(ref s.ViewerToHost),
-                s.IsActive ? "active" : "waiting",
+                s.IsActive ? RelaySessionRow.ActiveState : RelaySessionRow.WaitingState,
                 s.AllowInput, s.Host.GroupName))
             .ToList();
         return (peers, sessions);
@@ -229,7 +229,7 @@ public sealed class RelayEngine
                 EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
                 CertificateRevocationCheckMode = X509RevocationMode.NoCheck,
                 RemoteCertificateValidationCallback = (_, remoteCertificate, _, _) =>
-                    remoteCertificate is X509Certificate2 c2 && AcceptClientCertificate(c2)
+                    remoteCertificate is X509Certificate2 certificate && AcceptClientCertificate(certificate)
             }, ct).ConfigureAwait(false);
             // The validation callback accepted only X509Certificate2, so RemoteCertificate is one
             // here.
@@ -467,10 +467,10 @@ public sealed class RelayEngine
                 // The list is a copy, so peers closing during the sweep do not disturb the
                 // iteration.
                 if (peer.Closed) continue;
-                bool still;
-                try { still = _access.IsStillAllowed(peer.Context); }
+                bool stillAllowed;
+                try { stillAllowed = _access.IsStillAllowed(peer.Context); }
                 catch (Exception ex) { WriteLog(L.T("relay.log.accessCheckError", ("name", peer.Name), ("error", ex.Message))); continue; }
-                if (still) continue;
+                if (stillAllowed) continue;
 
                 WriteLog(L.T("relay.log.accessRevoked", ("name", peer.Name), ("id", Format.PeerId(peer.Id)), ("group", peer.GroupName)));
                 var revokedSession = peer.Session;
@@ -714,7 +714,7 @@ public sealed class RelayEngine
             var failureKey = status switch
             {
                 SetPasswordStatus.Required => "reason.passwordRequiredInGroup",
-                SetPasswordStatus.ManagedByServer => _access.PasswordFor(peer.GroupId, peer.Id).Item2 == PasswordMode.None
+                SetPasswordStatus.ManagedByServer => _access.PasswordFor(peer.GroupId, peer.Id).Mode == PasswordMode.None
                     ? "reason.groupNoPasswords" : "reason.passwordServerManaged",
                 _ => "reason.certNotIssued"
             };

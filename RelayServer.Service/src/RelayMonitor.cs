@@ -74,9 +74,9 @@ public sealed class RelayMonitorServer : IDisposable
             _acceptLoop = null;
         }
         // Espera os pumps terminarem
-        var snapshot = _pumps.Keys.ToArray();
-        if (snapshot.Length > 0)
-            try { await Task.WhenAll(snapshot).WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(false); }
+        var pumps = _pumps.Keys.ToArray();
+        if (pumps.Length > 0)
+            try { await Task.WhenAll(pumps).WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(false); }
             catch { }
     }
 
