@@ -275,6 +275,8 @@ public sealed class RelayTests : IDisposable
         Assert.Equal("new pass", (await Exchange<DevicePasswordResponseMessage>(device, new DevicePasswordRequestMessage(), "device-password-response")).Password);
 
         var (other, _) = await Online(noneDeviceCert, noneId, ClientRole.Controller);
+        var none = await Exchange<DevicePasswordResponseMessage>(other, new DevicePasswordRequestMessage(), "device-password-response");
+        Assert.Equal((false, "none"), (none.RequiresPassword, none.PasswordMode));
         Assert.Equal("reason.groupNoPasswords", (await Set(other, "abcd")).ReasonKey);
     }
 

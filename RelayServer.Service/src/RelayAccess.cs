@@ -152,11 +152,11 @@ public sealed class RelayAccess : IAccessStore
         if (Same(groupId, LegacyGroupId))
         {
             var (requires, secret) = _ca.PasswordFor(deviceId);
-            return (!requires || secret is not null, PasswordMode.Own, secret ?? "");
+            return (requires, PasswordMode.Own, secret ?? "");
         }
         var group = _groups.Find(groupId);
         if (group is null || _devices.Find(groupId, deviceId) is null) return (false, PasswordMode.None, "");
-        if (group.PasswordMode == PasswordMode.None) return (true, PasswordMode.None, "");
+        if (group.PasswordMode == PasswordMode.None) return (false, PasswordMode.None, "");
         var password = _devices.GetPassword(groupId, deviceId);
         return (password is not null, group.PasswordMode, password ?? "");
     }
